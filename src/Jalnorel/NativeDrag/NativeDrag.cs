@@ -32,6 +32,11 @@ public sealed class DragResult : EventArgs {
     internal DragResult(string path,int result,uint effect,string error){FilePath=path;HResult=result;Effect=effect;Error=error;}
 }
 
+[ComImport, Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+interface IShellItem {
+    [PreserveSig] int BindToHandler(IntPtr context,ref Guid handler,ref Guid iid,out IDataObject data);
+}
+
 public static class ShellFileDrag {
     const uint DropEffectCopy=1;
     [DllImport("ole32.dll")] static extern int OleInitialize(IntPtr reserved);
