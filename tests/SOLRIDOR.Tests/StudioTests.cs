@@ -14,8 +14,7 @@ public class StudioTests {
         Ui.Run(async () => {
             using (var studio = new Studio(new Service(site), false)) {
                 studio.Show();
-                typeof(Studio).GetField("cache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-                    .SetValue(studio, Path.Combine(Path.GetTempPath(), "solridor-tests", Guid.NewGuid().ToString("N")));
+                Ui.Set(studio, "cache", Path.Combine(Path.GetTempPath(), "solridor-tests", Guid.NewGuid().ToString("N")));
                 await (Task)Ui.Call(studio, "LoadCatalogue");
                 await body(studio);
             }
@@ -157,8 +156,8 @@ public class StudioTests {
             Assert.Equal(2, site.Refreshes);
             await service.Membership();
             Assert.Equal(2, site.Refreshes);
-            typeof(Service).GetField("expires", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(service, DateTime.MinValue);
-            typeof(Service).GetField("refresh", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(service, "unknown-refresh-token");
+            Ui.Set(service, "expires", DateTime.MinValue);
+            Ui.Set(service, "refresh", "unknown-refresh-token");
             await Assert.ThrowsAsync<ApiError>(() => service.Membership());
             Assert.False(service.SignedIn);
         });
