@@ -76,14 +76,14 @@ public static class ShellFileDrag {
 /// released whether or not binding works, while the data object is left for the caller to release.
 /// </summary>
 private static IDataObject CreateData(string path) {
-        Guid parsingIid=new Guid("43826D1E-E718-42EE-BC55-A1E261C37BFE");
-        Guid stgIid=new Guid("0000010E-0000-0000-C000-000000000046");
-        Guid dataObjectIid=new Guid("B8C0BD9F-ED24-455C-83E6-D5390C4FE8C4");
+        Guid shellItemIid=typeof(IShellItem).GUID;
+        Guid dataObjectIid=typeof(IDataObject).GUID;
+        Guid dataObjectHandler=new Guid("B8C0BD9F-ED24-455C-83E6-D5390C4FE8C4");
         IShellItem item=null;
         try {
-      Marshal.ThrowExceptionForHR(SHCreateItemFromParsingName(path,IntPtr.Zero,ref parsingIid,out item));
+      Marshal.ThrowExceptionForHR(SHCreateItemFromParsingName(path,IntPtr.Zero,ref shellItemIid,out item));
       IDataObject data;
-            Marshal.ThrowExceptionForHR(item.BindToHandler(IntPtr.Zero,ref dataObjectIid,ref stgIid,out data));
+            Marshal.ThrowExceptionForHR(item.BindToHandler(IntPtr.Zero,ref dataObjectHandler,ref dataObjectIid,out data));
             return data;
         } finally {
             if (item!=null) Marshal.ReleaseComObject(item);
