@@ -103,8 +103,7 @@ private static IDataObject CreateData(string path) {
     public static string Validate(string path,string root) {
     string full=CheckPath(path,root);
         if (Thread.CurrentThread.GetApartmentState()!=ApartmentState.STA) throw new InvalidOperationException("The drag browser must run in STA mode.");
-        int ole=OleInitialize(IntPtr.Zero);
-Marshal.ThrowExceptionForHR(ole);
+        Marshal.ThrowExceptionForHR(OleInitialize(IntPtr.Zero));
 IDataObject data=null;
         try {
             data=CreateData(full);
@@ -112,16 +111,14 @@ IDataObject data=null;
             Marshal.ThrowExceptionForHR(data.QueryGetData(ref file));
             STGMEDIUM medium;
             data.GetData(ref file,out medium);
-            uint files,name;
-            StringBuilder receivedPath;
             try {
                 // Index uint.MaxValue makes DragQueryFile return the file count instead of a name.
-                files=DragQueryFile(medium.unionmember,uint.MaxValue,null,0);
+                uint files=DragQueryFile(medium.unionmember,uint.MaxValue,null,0);
                 if (files!=1) throw new InvalidOperationException("Expected one original PNG.");
-                name=DragQueryFile(medium.unionmember,0,null,0);
+                uint name=DragQueryFile(medium.unionmember,0,null,0);
                 // With a null buffer, index 0 returns the name length without the terminator,
                 // hence the extra character.
-                receivedPath=new StringBuilder((int)name+1);
+                StringBuilder receivedPath=new StringBuilder((int)name+1);
                 DragQueryFile(medium.unionmember,0,receivedPath,(uint)receivedPath.Capacity);
                 // Compared with the normalised path from CheckPath, ignoring case.
                 if (!string.Equals(full,receivedPath.ToString(),StringComparison.OrdinalIgnoreCase))
@@ -209,14 +206,13 @@ public string FilePath{get;set;}
         // Releases the capture the press gave this control before the shell drag loop takes the
         // pointer.
         Capture=false;
-        DragResult result;
         try {
             // Returning here still runs the finally; armed is already false, so a refused drag
             // needs a new press before another try.
             if (CanBeginDrag!=null && !CanBeginDrag()) return;
             EventHandler begin=DragStarting;
             if (begin!=null) begin(this,EventArgs.Empty);
-            result=ShellFileDrag.Drag(Handle,FilePath,LibraryRoot);
+            DragResult result=ShellFileDrag.Drag(Handle,FilePath,LibraryRoot);
             EventHandler<DragResult> finish=DragFinished;
             if (finish!=null) finish(this,result);
         } finally {
