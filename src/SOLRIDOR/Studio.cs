@@ -100,7 +100,7 @@ namespace SOLRIDOR
         /// Service.HashFile of the cached file to equal it, and null means nothing is ready.
         /// </summary>
         private string readyHash;
-        private static readonly Color Green = Color.FromArgb(68, 55, 42);
+        private static readonly Color Brown = Color.FromArgb(68, 55, 42);
         private static readonly Color Cream = Color.FromArgb(244, 239, 231);
 
         /// <summary>
@@ -130,9 +130,9 @@ namespace SOLRIDOR
             left.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             left.RowStyles.Add(new RowStyle(SizeType.Absolute, 300));
             main.Controls.Add(left, 0, 0);
-            left.Controls.Add(new Label { Text = "SOLRIDOR / STUDIO", Font = new Font("Segoe UI Semibold", 23F), ForeColor = Green, Dock = DockStyle.Fill }, 0, 0);
+            left.Controls.Add(new Label { Text = "SOLRIDOR / STUDIO", Font = new Font("Segoe UI Semibold", 23F), ForeColor = Brown, Dock = DockStyle.Fill }, 0, 0);
             categories.Dock = DockStyle.Fill; categories.Font = new Font("Segoe UI", 9F);
-            categories.BackColor = Cream; categories.ForeColor = Green;
+            categories.BackColor = Cream; categories.ForeColor = Brown;
             categories.BorderStyle = BorderStyle.None; categories.HideSelection = false;
             categories.FullRowSelect = true; categories.ItemHeight = 30;
             categories.LineColor = Color.FromArgb(211, 198, 180);
@@ -207,7 +207,7 @@ namespace SOLRIDOR
             starterSets.SelectedIndex = 0; starterSets.SelectedIndexChanged += delegate { Filter(); };
             middle.Controls.Add(starterSets, 0, 1);
             browsePath.Dock = DockStyle.Fill; browsePath.Font = new Font("Segoe UI", 10F);
-            browsePath.ForeColor = Green; browsePath.AccessibleName = "Selected category path";
+            browsePath.ForeColor = Brown; browsePath.AccessibleName = "Selected category path";
             // Mnemonics are off so an ampersand in a category name shows literally instead of
             // becoming an access-key underline.
             browsePath.TextAlign = ContentAlignment.MiddleLeft; browsePath.UseMnemonic = false;
@@ -246,7 +246,7 @@ namespace SOLRIDOR
             }; right.Controls.Add(folder);
             status.Width = 275; status.Height = 170; status.Text = "PNGs for Illustrator & Photoshop. Download first, then drag this large image or open the download folder to place the PNG.";
             right.Controls.Add(status);
-            var help = new LinkLabel { Text = "Companion updates & help", Width = 275, Height = 44, LinkColor = Green };
+            var help = new LinkLabel { Text = "Companion updates & help", Width = 275, Height = 44, LinkColor = Brown };
             help.LinkClicked += delegate { Open("https://studio.example/companion"); };
             right.Controls.Add(help);
             // The catalogue loads after the window first appears, so the form is visible while the
@@ -271,10 +271,10 @@ namespace SOLRIDOR
         /// </summary>
         private static void Style(Button b, string text, int width)
         {
-            b.Text = text; b.Width = width; b.Height = 42; b.BackColor = Green; b.ForeColor = Color.White;
+            b.Text = text; b.Width = width; b.Height = 42; b.BackColor = Brown; b.ForeColor = Color.White;
             b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderSize = 0; b.Margin = new Padding(0, 7, 0, 7);
             b.EnabledChanged += delegate {
-                b.BackColor = b.Enabled ? Green : Color.FromArgb(228, 221, 210);
+                b.BackColor = b.Enabled ? Brown : Color.FromArgb(228, 221, 210);
                 b.ForeColor = b.Enabled ? Color.White : Color.FromArgb(110, 99, 86);
             };
         }
