@@ -115,7 +115,7 @@ public sealed class Service:IDisposable {
     /// separator, so the file must sit inside that user's folder and not in a sibling folder whose
     /// name starts the same.
     /// </summary>
-    public static string CachePath(string root,string user,Asset a){ValidateAsset(a);if(!ValidId(user))throw new ApiError("sign_in_required");string localized=Path.GetFullPath(Path.Combine(root,user));string p=Path.GetFullPath(Path.Combine(localized,"01_PNG_Assets","Originals",a.id+".png"));if(!p.StartsWith(localized+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Cache path invalid.");return p;}
+    public static string CachePath(string root,string user,Asset a){ValidateAsset(a);if(!ValidId(user))throw new ApiError("sign_in_required");string userFolder=Path.GetFullPath(Path.Combine(root,user));string p=Path.GetFullPath(Path.Combine(userFolder,"01_PNG_Assets","Originals",a.id+".png"));if(!p.StartsWith(userFolder+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Cache path invalid.");return p;}
     /// <summary>
     /// A cached file with a matching hash is returned without downloading. The GUID in the partial
     /// name plus CreateNew keep two concurrent downloads of the same asset from sharing a file.
